@@ -8,7 +8,7 @@ namespace NoSharedMoney
 {
     /// <summary>
     /// Each player's money, held by the server and keyed by Steam id. Every change is sent on to the player's
-    /// own client, and every balance to every client, so modded clients can show them.
+    /// own client, and the balances of everyone present to every client, so modded clients can show them.
     /// </summary>
     public static class Wallets
     {
