@@ -282,9 +282,10 @@ namespace NoSharedMoney
 
             bool trailingSpace = text.EndsWith(" ", StringComparison.Ordinal);
 
-            // "/pay" or "/pay Na" is the thing being finished. Any other shape is
-            // already complete, so leave it alone and let Tab do nothing.
-            if (words.Length > 2 || (words.Length == 2 && trailingSpace && !IsCycle(text)))
+            // "/pay" or "/pay Na" is the thing being finished, or what was last written when Tab is
+            // pressed again. Any other shape is already complete, so leave it alone and let Tab do
+            // nothing.
+            if ((words.Length > 2 || (words.Length == 2 && trailingSpace)) && !IsCycle(text))
                 return;
 
             string stem = words.Length == 2 && !trailingSpace ? words[1] : "";

@@ -97,6 +97,13 @@ public class JobTests : GameTest
         Do("tab");
         Assert.Equal("/pay Bob ", ChatManager.Box.text);
         Assert.False(Game.Thinking.JournalOpen);
+
+        // A completed name with a space in it still moves on to the next match.
+        Game.Find("Carol").SteamName = "Carol Ann";
+        Do("type /pay", "tab", "tab");
+        Assert.Equal("/pay Carol Ann ", ChatManager.Box.text);
+        Do("tab");
+        Assert.Equal("/pay Bob ", ChatManager.Box.text);
     }
 
     [Fact]
