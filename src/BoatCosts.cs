@@ -56,16 +56,16 @@ namespace NoSharedMoney
             // takes the remainder.
             Player worstOff = crew.Contains(buyer) ? buyer : crew[0];
 
-            var short_ = new List<string>();
+            var shortfalls = new List<string>();
             foreach (Player player in crew)
             {
                 int need = share + (player == worstOff ? remainder : 0);
                 if (Wallets.Get(player) >= need) continue;
-                short_.Add(Name(player) + " needs " + need);
+                shortfalls.Add(Name(player) + " needs " + need);
             }
 
-            if (short_.Count == 0) return true;
-            reason = string.Join(", ", short_.ToArray());
+            if (shortfalls.Count == 0) return true;
+            reason = string.Join(", ", shortfalls.ToArray());
             return false;
         }
 

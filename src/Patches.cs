@@ -42,9 +42,9 @@ namespace NoSharedMoney
             Type t = typeof(Patches);
             // Both hooks record the last player to hold an item, and SellItemPrefix later looks
             // this up to choose who gets paid.
-            MethodInfo sell = AccessTools.Method(typeof(Item), "SetSyncedHolder");
-            if (sell != null)
-                harmony.Patch(sell, postfix: new HarmonyMethod(t, nameof(SetSyncedHolderPostfix)));
+            MethodInfo setHolder = AccessTools.Method(typeof(Item), "SetSyncedHolder");
+            if (setHolder != null)
+                harmony.Patch(setHolder, postfix: new HarmonyMethod(t, nameof(SetSyncedHolderPostfix)));
             else
                 Plugin.Log.LogWarning("Could not find Item.SetSyncedHolder. Sales by other players may be credited to the host.");
 
@@ -133,7 +133,7 @@ namespace NoSharedMoney
             var prefix = new HarmonyMethod(typeof(Patches), nameof(SpendPrefix));
             // This is a finalizer so PurchaseContext.Exit still runs if an RPC body throws.
             // Otherwise the purchase context would carry over into whatever runs next.
-            var post = new HarmonyMethod(typeof(Patches), nameof(SpendFinalizer));
+            var finalizer = new HarmonyMethod(typeof(Patches), nameof(SpendFinalizer));
 
             // The lookup includes non-public instance methods, because the RPC bodies are matched
             // by name whatever their visibility.
@@ -151,7 +151,7 @@ namespace NoSharedMoney
                 {
                     if (m.Name.StartsWith(wanted, StringComparison.Ordinal))
                     {
-                        harmony.Patch(m, prefix: prefix, finalizer: post);
+                        harmony.Patch(m, prefix: prefix, finalizer: finalizer);
                         hooked.Add(name);
                         found = true;
                         // Only the first matching body is patched for each name. A second body
