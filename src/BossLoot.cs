@@ -85,7 +85,7 @@ namespace NoSharedMoney
         {
             // Each type in the chain is searched with DeclaredOnly, because a private field
             // declared on a base class is not returned when searching from the derived type.
-            for (Type t = ((object)creature).GetType(); t != null; t = t.BaseType)
+            for (Type t = creature.GetType(); t != null; t = t.BaseType)
             {
                 FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
                 // A field holding something that is not an Item gives null, which Learn ignores.
