@@ -231,7 +231,7 @@ namespace NoSharedMoney
             if (!InstanceFinder.IsServerStarted || !Plugin.EnablePayCommand.Value)
                 return true;
 
-            if (!PayCommand.Looks(__0))
+            if (!PayCommand.Matches(__0))
                 return true;
 
             // A failure is logged and swallowed so chat handling carries on. The command message
@@ -251,7 +251,7 @@ namespace NoSharedMoney
 
         private static bool IsServerCommandPrefix(string fullCommand, ref bool __result)
         {
-            if (!Plugin.EnablePayCommand.Value || !PayCommand.Looks(fullCommand))
+            if (!Plugin.EnablePayCommand.Value || !PayCommand.Matches(fullCommand))
                 return true;
 
             // Report /pay as not being a server command of the game's own.

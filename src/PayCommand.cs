@@ -32,13 +32,13 @@ namespace NoSharedMoney
 
         // Slash commands may be caught by the game's command filter, so "!pay"
         // works as well.
-        private static readonly string[] Prefixes = { "/pay", "!pay" };
+        private static readonly string[] Prefixes = { Prefix, "!pay" };
 
         /// <summary>
         /// Matching is case-insensitive and ignores leading whitespace. A bare "/pay" still counts,
         /// so Handle can answer with the usage line.
         /// </summary>
-        public static bool Looks(string message)
+        public static bool Matches(string message)
         {
             if (string.IsNullOrEmpty(message)) return false;
 
@@ -275,7 +275,7 @@ namespace NoSharedMoney
             if (input == null) return;
 
             string text = input.text ?? "";
-            if (!PayCommand.Looks(text)) return;
+            if (!PayCommand.Matches(text)) return;
 
             // The words typed so far, command word included.
             string[] words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -311,7 +311,7 @@ namespace NoSharedMoney
             _next++;
 
             // The result is always rewritten with "/pay", even when "!pay" was typed.
-            string written = "/pay " + pick + " ";
+            string written = PayCommand.Prefix + " " + pick + " ";
             input.text = written;
 
             // Put the caret at the end, ready for the amount.
